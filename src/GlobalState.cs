@@ -29,6 +29,14 @@ namespace CalvoRio
             }
         }
 
+        /// <summary>
+        /// Writes the current settings to settingsFile, as ReloadSettings reads them.
+        /// </summary>
+        public static void SaveSettings()
+        {
+            File.WriteAllText(settingsFile, JsonSerializer.Serialize(_currentSettings));
+        }
+
         public static bool ReloadChangedSettings()
         {
             if (_settingsChanged)

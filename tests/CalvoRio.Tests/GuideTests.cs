@@ -1,15 +1,18 @@
 using CalvoRio;
+using CalvoRio.Models;
+using XmlTvSharp;
 using Xunit;
 
 namespace CalvoRio.Tests;
 
 public class GuideTests
 {
+    private readonly PlaylistService _service = new PlaylistService(null!, null!, null!, null!);
+
     [Fact]
     public async Task ParseAndShiftEpg_ReadsProgrammesAndMovesLocalTimesByTheShift()
     {
-        string xml = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-        File.WriteAllText(xml, """
+        string xml = TestFiles.WriteTemp("""
             <?xml version="1.0" encoding="UTF-8"?>
             <!DOCTYPE tv SYSTEM "xmltv.dtd">
             <tv>
@@ -25,10 +28,10 @@ public class GuideTests
                 <desc lang="en">A drama</desc>
               </programme>
             </tv>
-            """);
+            """, ".xml");
         try
         {
-            var programmes = await new PlaylistService(null!, null!, null!, null!).ParseAndShiftEpg(xml, -2);
+            var programmes = await _service.ParseAndShiftEpg(xml, -2);
 
             Assert.Equal(2, programmes.Count);
             var news = programmes[0];
@@ -48,5 +51,45 @@ public class GuideTests
         {
             File.Delete(xml);
         }
+    }
+
+    internal static XmlTvProgramme Programme(string channelId, string title, string description, double startHours, double stopHours)
+    {
+        var programme = new XmlTvProgramme
+        {
+            ChannelId = channelId,
+            Start = DateTimeOffset.Now.AddHours(startHours),
+            Stop = DateTimeOffset.Now.AddHours(stopHours)
+        };
+        programme.Titles["en"] = title;
+        programme.Descriptions["en"] = description;
+        return programme;
+    }
+
+    internal static List<M3uItem> Channels() =>
+    [
+        new M3uItem { Name = "News One", TvgId = "news.uk", Url = "http://host/live/1.ts" },
+        new M3uItem { Name = "Sport Two", TvgId = "sport.uk", Url = "http://host/live/2.ts" }
+    ];
+
+    [Fact]
+    public void PerformEpgSearch_FindsComingProgrammesOfPlaylistChannelsByTitleOrDescription()
+    {
+        var programmes = new List<XmlTvProgramme>
+        {
+            Programme("news.uk", "Evening News", "The day's stories", 1, 2),
+            Programme("SPORT.UK", "Match of the Day", "Football highlights", 2, 3),
+            Programme("news.uk", "Morning News", "Breakfast stories", -3, -1),
+            Programme("other.fr", "News Elsewhere", "Stories", 1, 2)
+        };
+        var settings = new AppSettings();
+
+        var byTitle = Assert.Single(_service.PerformEpgSearch(programmes, Channels(), "news", settings));
+        Assert.Equal(("Evening News", "News One", "http://host/live/1.ts"), (byTitle.ProgramTitle, byTitle.ChannelName, byTitle.ChannelUrl));
+
+        var byDescription = Assert.Single(_service.PerformEpgSearch(programmes, Channels(), "FOOTBALL", settings));
+        Assert.Equal(("Match of the Day", "Sport Two"), (byDescription.ProgramTitle, byDescription.ChannelName));
+
+        Assert.Empty(_service.PerformEpgSearch(programmes, Channels(), "", settings));
     }
 }

@@ -1,0 +1,174 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using CalvoRio.Models;
+using XmlTvSharp;
+
+namespace CalvoRio
+{
+    public partial class MainWindow : Window
+    {
+        private readonly PlaylistService _service;
+        private List<M3uItem> _channels = new List<M3uItem>();
+        private List<XmlTvProgramme> _programmes = new List<XmlTvProgramme>();
+        private string? _shownPlaylist;
+        private CancellationTokenSource? _downloadCts;
+
+        /// <summary>
+        /// Read at each use: a reload of the settings file replaces the object.
+        /// </summary>
+        private static AppSettings Settings => GlobalState._currentSettings;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            GlobalState.ReloadSettings();
+            _service = new PlaylistService(ProgressDownload, TxtStatus, BtnCancel, TxtSpeed);
+
+            Width = Settings.WindowWidth;
+            Height = Settings.WindowHeight;
+            Top = Settings.WindowTop;
+            Left = Settings.WindowLeft;
+            WindowState = Settings.WindowState;
+
+            // This machine is offered in the "Record on machine" lists while the program runs.
+            Settings.AppRunning[GlobalState.LocalMachineName] = true;
+            if (!Settings.KnownMachines.Contains(GlobalState.LocalMachineName))
+                Settings.KnownMachines.Add(GlobalState.LocalMachineName);
+            GlobalState.SaveSettings();
+
+            ComboType.ItemsSource = Enum.GetValues<StreamType>();
+            ComboType.SelectedIndex = 0;
+            ChkOnlyEpg.IsChecked = Settings.ShowOnlyEpgChannels;
+            ListPlaylists(Settings.LastSelectedPlaylist);
+        }
+
+        private void Window_Closing(object? sender, CancelEventArgs e)
+        {
+            Settings.WindowState = WindowState;
+            Settings.WindowWidth = Width;
+            Settings.WindowHeight = Height;
+            Settings.WindowTop = Top;
+            Settings.WindowLeft = Left;
+            Settings.AppRunning[GlobalState.LocalMachineName] = false;
+            GlobalState.SaveSettings();
+        }
+
+        // --- PLAYLISTS ---
+
+        /// <summary>
+        /// Lists the playlists by name and selects the named one, else the first. Selecting a
+        /// playlist other than the shown one loads it.
+        /// </summary>
+        private void ListPlaylists(string? name)
+        {
+            ComboPlaylists.ItemsSource = null;
+            ComboPlaylists.ItemsSource = Settings.Playlists;
+            ComboPlaylists.SelectedItem = Settings.Playlists.FirstOrDefault(p => p.Name == name) ?? Settings.Playlists.FirstOrDefault();
+        }
+
+        private async void ComboPlaylists_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (ComboPlaylists.SelectedItem is not PlaylistEntry entry || entry.Name == _shownPlaylist) return;
+            Settings.LastSelectedPlaylist = entry.Name;
+            GlobalState.SaveSettings();
+            await LoadPlaylist(entry);
+        }
+
+        private async Task LoadPlaylist(PlaylistEntry entry)
+        {
+            _shownPlaylist = entry.Name;
+            _channels = _service.ParseM3U(entry.LocalM3uPath);
+            try
+            {
+                _programmes = await _service.ParseAndShiftEpg(entry.LocalXmlPath, entry.EpgShift);
+                TxtStatus.Text = $"{entry.Name}: {_channels.Count} channels, {_programmes.Count} programmes";
+            }
+            catch (Exception ex)
+            {
+                // A missing or unreadable guide leaves the channels shown with an empty guide.
+                _programmes = new List<XmlTvProgramme>();
+                TxtStatus.Text = $"{entry.Name}: {_channels.Count} channels, no guide ({ex.Message})";
+            }
+            ShowChannels();
+            ShowGuide();
+        }
+
+        private void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            _downloadCts?.Cancel();
+        }
+
+        // --- CHANNELS ---
+
+        private void ShowChannels()
+        {
+            var ids = new HashSet<string>(_programmes.Select(p => p.ChannelId ?? ""), StringComparer.OrdinalIgnoreCase);
+            TreeChannels.ItemsSource = _service.GetGroupedChannels(_channels, (StreamType)ComboType.SelectedItem,
+                ids, TxtFilter.Text, ChkOnlyEpg.IsChecked == true);
+        }
+
+        private void ChannelView_Changed(object sender, RoutedEventArgs e)
+        {
+            ShowChannels();
+        }
+
+        private void ChkOnlyEpg_Click(object sender, RoutedEventArgs e)
+        {
+            Settings.ShowOnlyEpgChannels = ChkOnlyEpg.IsChecked == true;
+            GlobalState.SaveSettings();
+            ShowChannels();
+        }
+
+        private void TreeChannels_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            ShowGuide();
+        }
+
+        private void TreeChannels_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (TreeChannels.SelectedItem is M3uItem channel && !string.IsNullOrEmpty(channel.Url)) Play(channel.Url);
+        }
+
+        // --- GUIDE ---
+
+        /// <summary>
+        /// Shows the guide of the selected channel; with no channel selected the list is empty.
+        /// </summary>
+        private void ShowGuide()
+        {
+            ListGuide.ItemsSource = TreeChannels.SelectedItem is M3uItem channel
+                ? _service.GetEpgForChannel(channel, _programmes, Settings.DefaultStartPadding, Settings.DefaultEndPadding, Settings)
+                : null;
+        }
+
+        private void Search_Click(object sender, RoutedEventArgs e)
+        {
+            ListGuide.ItemsSource = _service.PerformEpgSearch(_programmes, _channels, TxtSearch.Text, Settings);
+        }
+
+        // --- PLAYER ---
+
+        private void Play(string source)
+        {
+            Player.Source = new Uri(source);
+            Player.Play();
+        }
+
+        private void Stop_Click(object sender, RoutedEventArgs e)
+        {
+            Player.Stop();
+        }
+
+        private void Back_Click(object sender, RoutedEventArgs e)
+        {
+            Player.Position -= TimeSpan.FromSeconds(Settings.SeekBackSeconds);
+        }
+
+        private void Forward_Click(object sender, RoutedEventArgs e)
+        {
+            Player.Position += TimeSpan.FromSeconds(Settings.SeekForwardSeconds);
+        }
+    }
+}

@@ -1,0 +1,58 @@
+using CalvoRio;
+using CalvoRio.Models;
+using Xunit;
+
+namespace CalvoRio.Tests;
+
+public class ChannelTests
+{
+    private const string Playlist = """
+        #EXTM3U
+        #EXTINF:-1 tvg-id="news.uk" tvg-logo="http://host/n.png" group-title="News",News One
+        http://host/live/u/p/1.ts
+        #EXTINF:-1 tvg-id="sport.uk" group-title="Sport",Sport Two
+        http://host/live/u/p/2.ts
+        #EXTINF:-1 group-title="News",Local News
+        http://host/live/u/p/3.ts
+        #EXTINF:-1 tvg-id="film" group-title="Films",Big Film
+        http://host/movie/u/p/4.mp4
+        #EXTINF:-1 group-title="Shows",Some Series
+        http://host/series/u/p/5.mkv
+        """;
+
+    private readonly PlaylistService _service = new PlaylistService(null!, null!, null!, null!);
+
+    private static string[] Names(List<ChannelGroup> groups)
+        => groups.Select(g => g.GroupName + ": " + string.Join(", ", g.Channels!.Select(c => c.Name))).ToArray();
+
+    [Fact]
+    public void ParseM3U_AndGetGroupedChannels_GroupByTypeFilterAndGuide()
+    {
+        string path = TestFiles.WriteTemp(Playlist, ".m3u");
+        try
+        {
+            var channels = _service.ParseM3U(path);
+            var none = new HashSet<string>();
+
+            Assert.Equal(["News: Local News, News One", "Sport: Sport Two"],
+                Names(_service.GetGroupedChannels(channels, StreamType.Live, none, "", false)));
+            Assert.Equal(["Films: Big Film"], Names(_service.GetGroupedChannels(channels, StreamType.Movie, none, "", false)));
+            Assert.Equal(["Shows: Some Series"], Names(_service.GetGroupedChannels(channels, StreamType.Series, none, "", false)));
+
+            var filtered = _service.GetGroupedChannels(channels, StreamType.Live, none, "NEWS", false);
+            Assert.Equal(["News: Local News, News One"], Names(filtered));
+            Assert.True(filtered[0].IsExpanded);
+
+            // The guide's channel ids are compared ignoring case, as MainWindow builds them.
+            var guideIds = new HashSet<string>(["NEWS.UK"], StringComparer.OrdinalIgnoreCase);
+            Assert.Equal(["News: News One"], Names(_service.GetGroupedChannels(channels, StreamType.Live, guideIds, "", true)));
+
+            var news = channels[0];
+            Assert.Equal(("news.uk", "http://host/n.png", "http://host/live/u/p/1.ts"), (news.TvgId, news.Logo, news.Url));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+}
