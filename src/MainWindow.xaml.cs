@@ -148,6 +148,27 @@ namespace CalvoRio
             ListGuide.ItemsSource = _service.PerformEpgSearch(_programmes, _channels, TxtSearch.Text, Settings);
         }
 
+        // --- WINDOWS ---
+
+        private void Recordings_Click(object sender, RoutedEventArgs e)
+        {
+            var window = new RecordingsWindow(_service, Settings) { Owner = this };
+            bool picked = window.ShowDialog() == true;
+            // The window writes the view mode it was left in.
+            GlobalState.SaveSettings();
+            if (picked && window.SelectedFilePath != null) Play(window.SelectedFilePath);
+        }
+
+        private void Settings_Click(object sender, RoutedEventArgs e)
+        {
+            if (new SettingsWindow(Settings) { Owner = this }.ShowDialog() == true) GlobalState.SaveSettings();
+        }
+
+        private void About_Click(object sender, RoutedEventArgs e)
+        {
+            new AboutDialog { Owner = this }.ShowDialog();
+        }
+
         // --- PLAYER ---
 
         private void Play(string source)

@@ -112,7 +112,7 @@ namespace CalvoRio
             {
                 string tag = btn.Content.ToString() ?? "";
                 // Inserts at the caret and moves the caret past the tag. For example, caret 4 plus
-                // "[Date]" (6 characters) leaves it at 10.
+                // "[ProgramDate]" (13 characters) leaves it at 17.
                 int pos = TxtFileNameFormat.CaretIndex;
                 TxtFileNameFormat.Text = TxtFileNameFormat.Text.Insert(pos, tag);
                 TxtFileNameFormat.CaretIndex = pos + tag.Length;
@@ -128,7 +128,7 @@ namespace CalvoRio
         private void Format_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             char[] invalidChars = Path.GetInvalidFileNameChars();
-            // Square brackets are allowed so typed tags like [Title] survive. Any other character
+            // Square brackets are allowed so typed tags like [ProgramName] survive. Any other character
             // invalid in file names is rejected.
             if (e.Text.Any(c => invalidChars.Contains(c) && c != '[' && c != ']')) e.Handled = true;
         }
@@ -280,12 +280,9 @@ namespace CalvoRio
                 _settings.FileNameFormat = defaults.FileNameFormat;
                 _settings.UiScale = defaults.UiScale;
 
-                _settings = new AppSettings();
-
-                // We must reset the pointer so XAML knows to look at the NEW object
+                // The properties raise no change events, so setting the DataContext to null and
+                // back to the same object refreshes the bound fields
                 this.DataContext = null;
-
-                // Re-attach the new settings object to the Window
                 this.DataContext = _settings;
             }
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CalvoRio;
 using Xunit;
 
@@ -37,6 +38,36 @@ public class SettingsTests
             GlobalState.settingsFile = oldFile;
             GlobalState._currentSettings = new AppSettings();
             Directory.Delete(folder, true);
+        }
+    }
+}
+
+public class FileNameFormatTests
+{
+    [Fact]
+    public void GenerateFullFilePath_FillsTheInsertedTokensInTheFolderWithTheExtension()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        try
+        {
+            var settings = new AppSettings
+            {
+                RecordingFolder = folder,
+                FileNameFormat = "[ChannelName] - [ProgramName] - [ProgramDate] [StartTime]"
+            };
+
+            string path = settings.GenerateFullFilePath("Sky/News ", "News/Weather.", new DateTime(2026, 12, 14, 20, 30, 5),
+                new DateTime(2026, 12, 14, 21, 0, 0), "ts");
+
+            Assert.Equal(Path.Combine(folder, "SkyNews - NewsWeather - 12-14-2026 08.30.05PM.ts"), path);
+            Assert.True(Directory.Exists(folder));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            if (Directory.Exists(folder)) Directory.Delete(folder);
         }
     }
 }
