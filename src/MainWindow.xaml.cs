@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -98,6 +99,113 @@ namespace CalvoRio
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
             _downloadCts?.Cancel();
+        }
+
+        /// <summary>
+        /// The entry itself when it is a master, else the master it was filtered from.
+        /// </summary>
+        private static PlaylistEntry? FindMaster(PlaylistEntry entry)
+        {
+            return entry.IsMaster ? entry : Settings.Playlists.FirstOrDefault(p => p.IsMaster && p.M3uUrl == entry.M3uUrl);
+        }
+
+        private async Task<(bool Success, string LocalM3uPath, string LocalXmlPath)> DownloadPlaylist(string name, string url)
+        {
+            _downloadCts = new CancellationTokenSource();
+            TxtStatus.Text = $"Downloading {name}...";
+            var result = await _service.DownloadPlaylistSet(name, url, Settings.PlaylistStorageFolder, _downloadCts.Token);
+            _service.ResetUI();
+            TxtStatus.Text = $"{name}: download {(result.Success ? "done" : _downloadCts.IsCancellationRequested ? "canceled" : "failed")}";
+            return result;
+        }
+
+        private async void AddPlaylist_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new PlaylistDialog { Owner = this };
+            if (dialog.ShowDialog() != true) return;
+
+            var result = await DownloadPlaylist(dialog.PlaylistName, dialog.PlaylistUrl);
+            if (!result.Success) return;
+            Settings.Playlists.Add(new PlaylistEntry
+            {
+                Name = dialog.PlaylistName,
+                M3uUrl = dialog.PlaylistUrl,
+                LocalM3uPath = result.LocalM3uPath,
+                LocalXmlPath = result.LocalXmlPath
+            });
+            GlobalState.SaveSettings();
+            ListPlaylists(dialog.PlaylistName);
+        }
+
+        private async void UpdatePlaylist_Click(object sender, RoutedEventArgs e)
+        {
+            if (ComboPlaylists.SelectedItem is not PlaylistEntry shown || FindMaster(shown) is not PlaylistEntry master) return;
+            var dialog = new PlaylistDialog(master.Name) { Owner = this };
+            if (dialog.ShowDialog() != true) return;
+
+            // Entries are found again by name and URL after the download, as a reload may replace them.
+            string shownName = shown.Name, masterName = master.Name, oldUrl = master.M3uUrl;
+            var result = await DownloadPlaylist(masterName, dialog.PlaylistUrl);
+            if (!result.Success) return;
+            foreach (var entry in Settings.Playlists.Where(p => p.M3uUrl == oldUrl && (!p.IsMaster || p.Name == masterName)))
+            {
+                entry.M3uUrl = dialog.PlaylistUrl;
+                if (entry.IsMaster)
+                {
+                    entry.LocalM3uPath = result.LocalM3uPath;
+                    entry.LocalXmlPath = result.LocalXmlPath;
+                }
+                else
+                {
+                    // A filtered copy keeps the groups it had, taken from the new master playlist.
+                    var groups = _service.HarvestGroups(File.ReadAllLines(entry.LocalM3uPath));
+                    File.WriteAllText(entry.LocalM3uPath, _service.FilterM3uByGroups(File.ReadAllText(result.LocalM3uPath), groups));
+                }
+            }
+            GlobalState.SaveSettings();
+            ListPlaylists(shownName);
+            if (ComboPlaylists.SelectedItem is PlaylistEntry reloaded) await LoadPlaylist(reloaded);
+        }
+
+        private void DeletePlaylist_Click(object sender, RoutedEventArgs e)
+        {
+            if (ComboPlaylists.SelectedItem is not PlaylistEntry entry) return;
+            var dialog = new DeleteConfirmationDialog(entry.Name) { Owner = this };
+            if (dialog.ShowDialog() != true) return;
+
+            if (dialog.DeleteFiles) _service.DeletePlaylistFiles(entry, Settings.Playlists);
+            // A master takes its filtered copies with it.
+            Settings.Playlists.RemoveAll(p => p == entry || (entry.IsMaster && !p.IsMaster && p.M3uUrl == entry.M3uUrl));
+            GlobalState.SaveSettings();
+
+            _shownPlaylist = null;
+            _channels = new List<M3uItem>();
+            _programmes = new List<XmlTvProgramme>();
+            ShowChannels();
+            ListPlaylists(null);
+        }
+
+        private void SaveCheckedAs_Click(object sender, RoutedEventArgs e)
+        {
+            if (ComboPlaylists.SelectedItem is not PlaylistEntry shown || FindMaster(shown) is not PlaylistEntry master) return;
+            var dialog = new PlaylistDialog { Owner = this, Title = "Save Checked As" };
+            dialog.txtUrl.Text = master.M3uUrl;
+            if (dialog.ShowDialog() != true) return;
+
+            string path = Path.Combine(Settings.PlaylistStorageFolder, dialog.PlaylistName + ".m3u");
+            _service.SaveM3uFile(path, _channels.Where(c => c.IsVisible).ToList());
+            Settings.Playlists.Add(new PlaylistEntry
+            {
+                Name = dialog.PlaylistName,
+                IsMaster = false,
+                LocalM3uPath = path,
+                M3uUrl = master.M3uUrl,
+                EpgUrl = master.EpgUrl,
+                LocalXmlPath = master.LocalXmlPath,
+                EpgShift = master.EpgShift
+            });
+            GlobalState.SaveSettings();
+            ListPlaylists(dialog.PlaylistName);
         }
 
         // --- CHANNELS ---

@@ -55,4 +55,52 @@ public class ChannelTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void SaveM3uFile_OfCheckedChannels_KeepsItsGroupsWhenTheMasterChanges()
+    {
+        string master = TestFiles.WriteTemp(Playlist, ".m3u");
+        string copy = Path.ChangeExtension(master, ".copy.m3u");
+        try
+        {
+            var channels = _service.ParseM3U(master);
+            foreach (var channel in channels.Where(c => c.Name is "News One" or "Big Film")) channel.IsVisible = true;
+
+            _service.SaveM3uFile(copy, channels.Where(c => c.IsVisible).ToList());
+
+            var kept = _service.ParseM3U(copy);
+            Assert.Equal(["News One", "Big Film"], kept.Select(c => c.Name));
+            Assert.Equal(("news.uk", "http://host/n.png", "News", "http://host/live/u/p/1.ts"), (kept[0].TvgId, kept[0].Logo, kept[0].Group, kept[0].Url));
+            Assert.Equal(channels[0].RawAttributes, kept[0].RawAttributes);
+            Assert.Equal(StreamType.Movie, kept[1].Type);
+
+            var groups = _service.HarvestGroups(File.ReadAllLines(copy));
+            Assert.Equal(new HashSet<string> { "News", "Films" }, groups);
+
+            string changedMaster = Playlist.Replace("News One", "News One HD") + """
+
+                #EXTINF:-1 tvg-id="late" group-title="News",Late News
+                http://host/live/u/p/6.ts
+                #EXTINF:-1 tvg-id="nogroup",No Group
+                http://host/live/u/p/7.ts
+                """;
+            string[] filtered = _service.FilterM3uByGroups(changedMaster, groups).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal([
+                "#EXTM3U",
+                "#EXTINF:-1 tvg-id=\"news.uk\" tvg-logo=\"http://host/n.png\" group-title=\"News\",News One HD",
+                "http://host/live/u/p/1.ts",
+                "#EXTINF:-1 group-title=\"News\",Local News",
+                "http://host/live/u/p/3.ts",
+                "#EXTINF:-1 tvg-id=\"film\" group-title=\"Films\",Big Film",
+                "http://host/movie/u/p/4.mp4",
+                "#EXTINF:-1 tvg-id=\"late\" group-title=\"News\",Late News",
+                "http://host/live/u/p/6.ts"
+            ], filtered.Select(line => line.TrimEnd('\r')));
+        }
+        finally
+        {
+            File.Delete(master);
+            File.Delete(copy);
+        }
+    }
 }
