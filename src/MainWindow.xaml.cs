@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using CalvoRio.Models;
 using XmlTvSharp;
 
@@ -15,6 +16,12 @@ namespace CalvoRio
         private List<XmlTvProgramme> _programmes = new List<XmlTvProgramme>();
         private string? _shownPlaylist;
         private CancellationTokenSource? _downloadCts;
+        /// <summary>
+        /// The search the guide list shows; null while it shows the selected channel's guide.
+        /// </summary>
+        private string? _searchText;
+        private readonly DispatcherTimer _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+        private readonly FileSystemWatcher _settingsWatcher;
 
         /// <summary>
         /// Read at each use: a reload of the settings file replaces the object.
@@ -43,6 +50,20 @@ namespace CalvoRio
             ComboType.SelectedIndex = 0;
             ChkOnlyEpg.IsChecked = Settings.ShowOnlyEpgChannels;
             ListPlaylists(Settings.LastSelectedPlaylist);
+
+            // Another machine sharing the settings file schedules recordings for this one through it.
+            _settingsWatcher = new FileSystemWatcher(Path.GetDirectoryName(GlobalState.settingsFile)!, Path.GetFileName(GlobalState.settingsFile));
+            _settingsWatcher.Changed += (s, e) => GlobalState._settingsChanged = true;
+            _settingsWatcher.EnableRaisingEvents = true;
+            _timer.Tick += Timer_Tick;
+            _timer.Start();
+        }
+
+        private void Timer_Tick(object? sender, EventArgs e)
+        {
+            // An open dialog edits the settings object it was handed, so no reload replaces it then.
+            if (OwnedWindows.Count == 0 && GlobalState.ReloadChangedSettings()) ListPlaylists(_shownPlaylist);
+            StartRecordings();
         }
 
         private void Window_Closing(object? sender, CancelEventArgs e)
@@ -231,6 +252,8 @@ namespace CalvoRio
 
         private void TreeChannels_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
+            // Selecting a channel shows its guide in place of a search.
+            if (e.NewValue is M3uItem) _searchText = null;
             ShowGuide();
         }
 
@@ -242,18 +265,86 @@ namespace CalvoRio
         // --- GUIDE ---
 
         /// <summary>
-        /// Shows the guide of the selected channel; with no channel selected the list is empty.
+        /// Shows the search, else the guide of the selected channel; with neither the list is empty.
         /// </summary>
         private void ShowGuide()
         {
-            ListGuide.ItemsSource = TreeChannels.SelectedItem is M3uItem channel
-                ? _service.GetEpgForChannel(channel, _programmes, Settings.DefaultStartPadding, Settings.DefaultEndPadding, Settings)
-                : null;
+            ListGuide.ItemsSource = _searchText != null
+                ? _service.PerformEpgSearch(_programmes, _channels, _searchText, Settings)
+                : TreeChannels.SelectedItem is M3uItem channel
+                    ? _service.GetEpgForChannel(channel, _programmes, Settings.DefaultStartPadding, Settings.DefaultEndPadding, Settings)
+                    : null;
         }
 
         private void Search_Click(object sender, RoutedEventArgs e)
         {
-            ListGuide.ItemsSource = _service.PerformEpgSearch(_programmes, _channels, TxtSearch.Text, Settings);
+            _searchText = TxtSearch.Text;
+            ShowGuide();
+        }
+
+        // --- RECORDING ---
+
+        private void Schedule_Click(object sender, RoutedEventArgs e)
+        {
+            // GetEpgForChannel keys the tasks by title and start, so a programme is scheduled once.
+            if (ListGuide.SelectedItem is not ProgramDisplayItem row || row.IsScheduled) return;
+            var dialog = new ScheduleDialog(Settings, row.ChannelName ?? "", row.ProgramTitle ?? "") { Owner = this };
+            if (dialog.ShowDialog() != true) return;
+
+            var program = new ProgramItem
+            {
+                ChannelName = row.ChannelName,
+                Title = row.ProgramTitle,
+                StartTime = row.Start,
+                EndTime = row.Stop,
+                StartPaddingSeconds = dialog.StartPaddingSecs,
+                EndPaddingSeconds = dialog.EndPaddingSecs,
+                SelectedExtension = dialog.SelectedExtension,
+                Url = row.ChannelUrl
+            };
+            Settings.ScheduledTasks.Add(_service.CreateScheduledTask(program, dialog.HideWindow, dialog._machineName, Settings));
+            row.IsScheduled = true;
+            GlobalState.SaveSettings();
+        }
+
+        private void RecordNow_Click(object sender, RoutedEventArgs e)
+        {
+            if (TreeChannels.SelectedItem is not M3uItem channel) return;
+            var dialog = new InstantRecordDialog(Settings) { Owner = this };
+            if (dialog.ShowDialog() != true) return;
+
+            DateTime now = DateTime.Now;
+            var program = new ProgramItem
+            {
+                ChannelName = channel.Name,
+                Title = channel.Name,
+                StartTime = now,
+                EndTime = now.AddMinutes(Settings.DefaultRecLength),
+                EndPaddingSeconds = Settings.DefaultEndPadding * 60,
+                SelectedExtension = Settings.DefaultRecordingFormat,
+                Url = channel.Url
+            };
+            Settings.ScheduledTasks.Add(_service.CreateScheduledTask(program, Settings.HideRecordingWindow, dialog._machineName, Settings));
+            GlobalState.SaveSettings();
+            StartRecordings();
+        }
+
+        /// <summary>
+        /// Starts the due recordings of this machine; the guide is drawn again so its marks follow.
+        /// </summary>
+        private void StartRecordings()
+        {
+            var started = _service.StartDueTasks(Settings, DateTime.Now);
+            if (started == null)
+            {
+                TxtStatus.Text = "A recording is due, but ffmpeg/ffmpeg.exe is missing beside the program";
+            }
+            else if (started.Count > 0)
+            {
+                GlobalState.SaveSettings();
+                ShowGuide();
+                TxtStatus.Text = "Recording: " + string.Join(", ", started.Select(t => t.Title));
+            }
         }
 
         // --- WINDOWS ---

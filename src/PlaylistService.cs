@@ -455,7 +455,7 @@ namespace CalvoRio
                 .Where(p => (p.Titles?.Values.Any(v => v.Contains(query, StringComparison.OrdinalIgnoreCase)) ?? false) || (p.Descriptions?.Values.Any(v => v.Contains(query, StringComparison.OrdinalIgnoreCase)) ?? false))
                 .OrderBy(p => p.Start)
                 .Select(p => {
-                    var channel = allChannels.FirstOrDefault(c => c.TvgId == p.ChannelId);
+                    var channel = allChannels.FirstOrDefault(c => string.Equals(c.TvgId, p.ChannelId, StringComparison.OrdinalIgnoreCase));
                     string title = p.Titles?.Values.FirstOrDefault() ?? "No Title";
                     DateTime startLocal = p.Start.LocalDateTime;
                     DateTime stopLocal = p.Stop.LocalDateTime;
@@ -560,6 +560,66 @@ namespace CalvoRio
                         IsRecording = isRec
                     };
                 }).ToList();
+        }
+
+        /// <summary>
+        /// Makes the task that records a programme from its padded start to its padded end. The
+        /// original times are kept in local time, as PerformEpgSearch and GetEpgForChannel compare
+        /// them, and name the file.
+        /// </summary>
+        public ScheduledTask CreateScheduledTask(ProgramItem program, bool hideWindow, string machineName, AppSettings settings)
+        {
+            DateTime start = program.AdjustedStart.LocalDateTime;
+            DateTime end = program.AdjustedEnd.LocalDateTime;
+            string output = settings.GenerateFullFilePath(program.ChannelName ?? "", program.Title ?? "",
+                program.StartTime.LocalDateTime, program.EndTime.LocalDateTime, program.SelectedExtension);
+
+            return new ScheduledTask
+            {
+                Title = program.Title,
+                ChannelName = program.ChannelName,
+                Url = program.Url,
+                StartWithPadding = start,
+                EndWithPadding = end,
+                OriginalStart = program.StartTime.LocalDateTime,
+                OriginalEnd = program.EndTime.LocalDateTime,
+                OutputFileName = output,
+                FFmpegArgs = $"-y -i \"{program.Url}\" -t {(int)(end - start).TotalSeconds} -c copy \"{output}\"",
+                HideWindow = hideWindow,
+                MachineName = machineName
+            };
+        }
+
+        /// <summary>
+        /// Starts ffmpeg for each task of this machine that is due at now and has neither fired nor
+        /// been canceled, and returns those tasks. When some are due but ffmpeg/ffmpeg.exe is
+        /// missing, none starts and null is returned.
+        /// </summary>
+        public List<ScheduledTask>? StartDueTasks(AppSettings settings, DateTime now)
+        {
+            string ffmpeg = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg", "ffmpeg.exe");
+            var due = settings.ScheduledTasks
+                .Where(t => t.MachineName == GlobalState.LocalMachineName && !t.HasFired && !t.WasCanceled &&
+                            t.StartWithPadding <= now && now < t.EndWithPadding)
+                .ToList();
+            if (due.Count > 0 && !File.Exists(ffmpeg)) return null;
+
+            foreach (var task in due)
+            {
+                using (var process = Process.Start(new ProcessStartInfo
+                {
+                    FileName = ffmpeg,
+                    Arguments = task.FFmpegArgs,
+                    CreateNoWindow = task.HideWindow,
+                    UseShellExecute = false
+                }))
+                {
+                    task.HasFired = true;
+                    task.ProcessId = process?.Id;
+                    task.FfmpegStartTime = now;
+                }
+            }
+            return due;
         }
 
         public string MakeTaskNameSafe(string input)

@@ -88,8 +88,48 @@ public class GuideTests
         Assert.Equal(("Evening News", "News One", "http://host/live/1.ts"), (byTitle.ProgramTitle, byTitle.ChannelName, byTitle.ChannelUrl));
 
         var byDescription = Assert.Single(_service.PerformEpgSearch(programmes, Channels(), "FOOTBALL", settings));
-        Assert.Equal(("Match of the Day", "Sport Two"), (byDescription.ProgramTitle, byDescription.ChannelName));
+        Assert.Equal(("Match of the Day", "Sport Two", "http://host/live/2.ts"), (byDescription.ProgramTitle, byDescription.ChannelName, byDescription.ChannelUrl));
 
         Assert.Empty(_service.PerformEpgSearch(programmes, Channels(), "", settings));
+    }
+
+    [Fact]
+    public void CreateScheduledTask_ForAGuideRow_MarksItScheduledInTheGuideAndTheSearch()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        try
+        {
+            var settings = new AppSettings { RecordingFolder = folder, FileNameFormat = "[ChannelName] - [ProgramName]" };
+            var programmes = new List<XmlTvProgramme> { Programme("news.uk", "Evening News", "The day's stories", 1, 2) };
+            var channel = Channels()[0];
+            var row = Assert.Single(_service.GetEpgForChannel(channel, programmes, 0, 0, settings));
+            Assert.False(row.IsScheduled);
+
+            var program = new ProgramItem
+            {
+                ChannelName = row.ChannelName,
+                Title = row.ProgramTitle,
+                StartTime = row.Start,
+                EndTime = row.Stop,
+                StartPaddingSeconds = 60,
+                EndPaddingSeconds = 120,
+                SelectedExtension = ".mkv",
+                Url = row.ChannelUrl
+            };
+            var task = _service.CreateScheduledTask(program, false, "PC1", settings);
+            settings.ScheduledTasks.Add(task);
+
+            Assert.Equal((row.Start.AddMinutes(-1), row.Stop.AddMinutes(2)), (task.StartWithPadding, task.EndWithPadding));
+            Assert.Equal(Path.Combine(folder, "News One - Evening News.mkv"), task.OutputFileName);
+            Assert.Equal($"-y -i \"http://host/live/1.ts\" -t 3780 -c copy \"{task.OutputFileName}\"", task.FFmpegArgs);
+            Assert.Equal(("PC1", false), (task.MachineName, task.HideWindow));
+
+            Assert.True(Assert.Single(_service.GetEpgForChannel(channel, programmes, 0, 0, settings)).IsScheduled);
+            Assert.True(Assert.Single(_service.PerformEpgSearch(programmes, Channels(), "evening", settings)).IsScheduled);
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder);
+        }
     }
 }
