@@ -22,6 +22,13 @@ namespace CalvoRio
         private string? _searchText;
         private readonly DispatcherTimer _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         private readonly FileSystemWatcher _settingsWatcher;
+        private readonly DispatcherTimer _deadStreamTimer = new DispatcherTimer();
+        /// <summary>
+        /// The recent entry of the channel the player shows, null for a recording. Its position is
+        /// kept only once MediaOpened has come.
+        /// </summary>
+        private RecentChannelData? _playing;
+        private bool _opened;
 
         /// <summary>
         /// Read at each use: a reload of the settings file replaces the object.
@@ -50,6 +57,7 @@ namespace CalvoRio
             ComboType.SelectedIndex = 0;
             ChkOnlyEpg.IsChecked = Settings.ShowOnlyEpgChannels;
             ListPlaylists(Settings.LastSelectedPlaylist);
+            ShowRecent();
 
             // Another machine sharing the settings file schedules recordings for this one through it.
             _settingsWatcher = new FileSystemWatcher(Path.GetDirectoryName(GlobalState.settingsFile)!, Path.GetFileName(GlobalState.settingsFile));
@@ -57,17 +65,23 @@ namespace CalvoRio
             _settingsWatcher.EnableRaisingEvents = true;
             _timer.Tick += Timer_Tick;
             _timer.Start();
+            _deadStreamTimer.Tick += DeadStream_Tick;
         }
 
         private void Timer_Tick(object? sender, EventArgs e)
         {
             // An open dialog edits the settings object it was handed, so no reload replaces it then.
-            if (OwnedWindows.Count == 0 && GlobalState.ReloadChangedSettings()) ListPlaylists(_shownPlaylist);
+            if (OwnedWindows.Count == 0 && GlobalState.ReloadChangedSettings())
+            {
+                ListPlaylists(_shownPlaylist);
+                ShowRecent();
+            }
             StartRecordings();
         }
 
         private void Window_Closing(object? sender, CancelEventArgs e)
         {
+            KeepPosition();
             Settings.WindowState = WindowState;
             Settings.WindowWidth = Width;
             Settings.WindowHeight = Height;
@@ -259,7 +273,21 @@ namespace CalvoRio
 
         private void TreeChannels_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (TreeChannels.SelectedItem is M3uItem channel && !string.IsNullOrEmpty(channel.Url)) Play(channel.Url);
+            if (TreeChannels.SelectedItem is M3uItem channel && !string.IsNullOrEmpty(channel.Url))
+                Play(channel.Url, new RecentChannelData { Name = channel.Name, Url = channel.Url, TvgId = channel.TvgId, PlaylistName = _shownPlaylist, Type = channel.Type });
+        }
+
+        /// <summary>
+        /// Lists the recent channels newest first, as the store keeps them.
+        /// </summary>
+        private void ShowRecent()
+        {
+            ListRecent.ItemsSource = Settings.RecentChannelsStore.ToList();
+        }
+
+        private void ListRecent_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (ListRecent.SelectedItem is RecentChannelData recent && !string.IsNullOrEmpty(recent.Url)) Play(recent.Url, recent);
         }
 
         // --- GUIDE ---
@@ -370,14 +398,63 @@ namespace CalvoRio
 
         // --- PLAYER ---
 
-        private void Play(string source)
+        /// <summary>
+        /// Plays a recording, or a channel with its recent entry, which goes first among the recent
+        /// channels. The item played before keeps its position.
+        /// </summary>
+        private void Play(string source, RecentChannelData? recent = null)
         {
+            KeepPosition();
+            if (recent != null)
+            {
+                _playing = _service.AddRecentChannel(Settings.RecentChannelsStore, recent, Settings.RecentChannelsLimit);
+                GlobalState.SaveSettings();
+                ShowRecent();
+            }
+            _opened = false;
             Player.Source = new Uri(source);
             Player.Play();
+            // A DeadStreamTimeout of 0 leaves the timeout off.
+            _deadStreamTimer.Stop();
+            _deadStreamTimer.Interval = TimeSpan.FromSeconds(Settings.DeadStreamTimeout);
+            if (Settings.DeadStreamTimeout > 0) _deadStreamTimer.Start();
+        }
+
+        private void Player_MediaOpened(object sender, RoutedEventArgs e)
+        {
+            _deadStreamTimer.Stop();
+            _opened = true;
+            // A Movie or Series resumes where it was left; a live channel starts live.
+            if (_playing != null && _playing.Type != StreamType.Live) Player.Position = TimeSpan.FromSeconds(_playing.LastPosition);
+        }
+
+        private void DeadStream_Tick(object? sender, EventArgs e)
+        {
+            _deadStreamTimer.Stop();
+            _playing = null;
+            Player.Stop();
+            TxtStatus.Text = $"The stream did not open within {Settings.DeadStreamTimeout} seconds";
+        }
+
+        /// <summary>
+        /// Keeps the position of an opened Movie or Series in its recent entry, found again by Url
+        /// as a reload may have replaced it, and saves the settings.
+        /// </summary>
+        private void KeepPosition()
+        {
+            var entry = _opened && _playing != null ? Settings.RecentChannelsStore.FirstOrDefault(r => r.Url == _playing.Url) : null;
+            if (entry != null && entry.Type != StreamType.Live)
+            {
+                entry.LastPosition = Player.Position.TotalSeconds;
+                GlobalState.SaveSettings();
+            }
+            _playing = null;
         }
 
         private void Stop_Click(object sender, RoutedEventArgs e)
         {
+            KeepPosition();
+            _deadStreamTimer.Stop();
             Player.Stop();
         }
 

@@ -622,6 +622,24 @@ namespace CalvoRio
             return due;
         }
 
+        /// <summary>
+        /// Puts a played channel first among the recent ones, in place of an older entry with the
+        /// same Url, whose LastPosition it keeps, and cuts the store to the limit. Returns the
+        /// entry now first.
+        /// </summary>
+        public RecentChannelData AddRecentChannel(List<RecentChannelData> store, RecentChannelData played, int limit)
+        {
+            var older = store.FirstOrDefault(r => r.Url == played.Url);
+            if (older != null)
+            {
+                played.LastPosition = older.LastPosition;
+                store.Remove(older);
+            }
+            store.Insert(0, played);
+            if (store.Count > limit) store.RemoveRange(limit, store.Count - limit);
+            return played;
+        }
+
         public string MakeTaskNameSafe(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) return string.Empty;

@@ -103,4 +103,21 @@ public class ChannelTests
             File.Delete(copy);
         }
     }
+
+    [Fact]
+    public void AddRecentChannel_PutsAChannelPlayedAgainFirstWithItsPositionAndCutsTheStoreToTheLimit()
+    {
+        var store = new List<RecentChannelData>();
+        RecentChannelData Played(string name) => new RecentChannelData { Name = name, Url = $"http://host/movie/u/p/{name}.mp4", Type = StreamType.Movie };
+        foreach (string name in new[] { "A", "B", "C" }) _service.AddRecentChannel(store, Played(name), 3);
+        store[1].LastPosition = 125;
+
+        var again = _service.AddRecentChannel(store, Played("B"), 3);
+        Assert.Equal(["B", "C", "A"], store.Select(r => r.Name));
+        Assert.Same(again, store[0]);
+        Assert.Equal(125, again.LastPosition);
+
+        _service.AddRecentChannel(store, Played("D"), 3);
+        Assert.Equal(["D", "B", "C"], store.Select(r => r.Name));
+    }
 }
