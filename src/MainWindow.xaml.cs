@@ -77,6 +77,8 @@ namespace CalvoRio
                 ShowRecent();
             }
             StartRecordings();
+            // The on-air mark moves on with the time.
+            foreach (var row in ListGuide.Items.OfType<ProgramDisplayItem>()) row.UpdateLiveStatus();
         }
 
         private void Window_Closing(object? sender, CancelEventArgs e)
@@ -116,6 +118,17 @@ namespace CalvoRio
         {
             _shownPlaylist = entry.Name;
             _channels = _service.ParseM3U(entry.LocalM3uPath);
+            await LoadGuide(entry);
+            ShowChannels();
+            ShowGuide();
+        }
+
+        /// <summary>
+        /// Reads the playlist's guide, moved by its shift, which the toolbar shows.
+        /// </summary>
+        private async Task LoadGuide(PlaylistEntry entry)
+        {
+            TxtEpgShift.Text = entry.EpgShift.ToString();
             try
             {
                 _programmes = await _service.ParseAndShiftEpg(entry.LocalXmlPath, entry.EpgShift);
@@ -127,7 +140,21 @@ namespace CalvoRio
                 _programmes = new List<XmlTvProgramme>();
                 TxtStatus.Text = $"{entry.Name}: {_channels.Count} channels, no guide ({ex.Message})";
             }
-            ShowChannels();
+        }
+
+        private async void ShiftUp_Click(object sender, RoutedEventArgs e) => await ShiftGuide(1);
+        private async void ShiftDown_Click(object sender, RoutedEventArgs e) => await ShiftGuide(-1);
+
+        /// <summary>
+        /// Moves the shown playlist's guide by whole hours, keeps the shift on its entry and reads
+        /// the guide again.
+        /// </summary>
+        private async Task ShiftGuide(int hours)
+        {
+            if (ComboPlaylists.SelectedItem is not PlaylistEntry entry) return;
+            entry.EpgShift += hours;
+            GlobalState.SaveSettings();
+            await LoadGuide(entry);
             ShowGuide();
         }
 

@@ -332,7 +332,7 @@ namespace CalvoRio
                     // Refine extracted attributes
                     item.TvgId = ExtractAttribute(line, "tvg-id");
                     item.Logo = ExtractAttribute(line, "tvg-logo");
-                    item.Group = ExtractAttribute(line, "group-title") ?? "General";
+                    item.Group = ExtractAttribute(line, "group-title") is { Length: > 0 } group ? group : "General";
 
                     // Look ahead for URL and Type
                     if (i + 1 < lines.Length)

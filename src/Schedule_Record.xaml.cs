@@ -19,6 +19,8 @@ namespace CalvoRio
             InitializeComponent();
             _settings = currentSettings;
             ProgramTitleText.Text = programChannelName + " - " + programTitle;
+            TxtStartPadding.Text = _settings.DefaultStartPadding.ToString();
+            TxtEndPadding.Text = _settings.DefaultEndPadding.ToString();
 
             // --- APPLY SETTINGS SCALE ---
             if (_settings.UiScale > 0.0)

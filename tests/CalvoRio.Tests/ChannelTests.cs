@@ -18,6 +18,8 @@ public class ChannelTests
         http://host/movie/u/p/4.mp4
         #EXTINF:-1 group-title="Shows",Some Series
         http://host/series/u/p/5.mkv
+        #EXTINF:-1 tvg-id="radio",Radio Live
+        http://host/live/u/p/8.ts
         """;
 
     private readonly PlaylistService _service = new PlaylistService(null!, null!, null!, null!);
@@ -34,7 +36,7 @@ public class ChannelTests
             var channels = _service.ParseM3U(path);
             var none = new HashSet<string>();
 
-            Assert.Equal(["News: Local News, News One", "Sport: Sport Two"],
+            Assert.Equal(["General: Radio Live", "News: Local News, News One", "Sport: Sport Two"],
                 Names(_service.GetGroupedChannels(channels, StreamType.Live, none, "", false)));
             Assert.Equal(["Films: Big Film"], Names(_service.GetGroupedChannels(channels, StreamType.Movie, none, "", false)));
             Assert.Equal(["Shows: Some Series"], Names(_service.GetGroupedChannels(channels, StreamType.Series, none, "", false)));
