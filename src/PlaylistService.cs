@@ -321,11 +321,11 @@ namespace CalvoRio
                     int commaIndex = line.LastIndexOf(',');
                     if (commaIndex != -1)
                     {
-                        // Attributes run from just after the first "-1" up to the last comma, and
-                        // Name is the text after that comma. For example, #EXTINF:-1 tvg-id="a"
-                        // group-title="News",BBC One gives RawAttributes tvg-id="a"
-                        // group-title="News" and Name "BBC One".
-                        item.RawAttributes = line.Substring(line.IndexOf("-1") + 2, commaIndex - (line.IndexOf("-1") + 2)).Trim();
+                        // Attributes run from the end of the duration (the first space or comma) up
+                        // to the last comma, and Name is the text after that comma. For example,
+                        // #EXTINF:-1 tvg-id="a" group-title="News",BBC One gives RawAttributes
+                        // tvg-id="a" group-title="News" and Name "BBC One".
+                        item.RawAttributes = line.Substring(line.IndexOfAny(new[] { ' ', ',' }), commaIndex - line.IndexOfAny(new[] { ' ', ',' })).Trim();
                         item.Name = line.Substring(commaIndex + 1).Trim();
                     }
 

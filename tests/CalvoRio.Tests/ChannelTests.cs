@@ -10,9 +10,9 @@ public class ChannelTests
         #EXTM3U
         #EXTINF:-1 tvg-id="news.uk" tvg-logo="http://host/n.png" group-title="News",News One
         http://host/live/u/p/1.ts
-        #EXTINF:-1 tvg-id="sport.uk" group-title="Sport",Sport Two
+        #EXTINF:0 tvg-id="sport.uk" group-title="Sport",Sport Two
         http://host/live/u/p/2.ts
-        #EXTINF:-1 group-title="News",Local News
+        #EXTINF:0 group-title="News",Local News-1
         http://host/live/u/p/3.ts
         #EXTINF:-1 tvg-id="film" group-title="Films",Big Film
         http://host/movie/u/p/4.mp4
@@ -36,13 +36,13 @@ public class ChannelTests
             var channels = _service.ParseM3U(path);
             var none = new HashSet<string>();
 
-            Assert.Equal(["General: Radio Live", "News: Local News, News One", "Sport: Sport Two"],
+            Assert.Equal(["General: Radio Live", "News: Local News-1, News One", "Sport: Sport Two"],
                 Names(_service.GetGroupedChannels(channels, StreamType.Live, none, "", false)));
             Assert.Equal(["Films: Big Film"], Names(_service.GetGroupedChannels(channels, StreamType.Movie, none, "", false)));
             Assert.Equal(["Shows: Some Series"], Names(_service.GetGroupedChannels(channels, StreamType.Series, none, "", false)));
 
             var filtered = _service.GetGroupedChannels(channels, StreamType.Live, none, "NEWS", false);
-            Assert.Equal(["News: Local News, News One"], Names(filtered));
+            Assert.Equal(["News: Local News-1, News One"], Names(filtered));
             Assert.True(filtered[0].IsExpanded);
 
             // The guide's channel ids are compared ignoring case, as MainWindow builds them.
@@ -51,6 +51,8 @@ public class ChannelTests
 
             var news = channels[0];
             Assert.Equal(("news.uk", "http://host/n.png", "http://host/live/u/p/1.ts"), (news.TvgId, news.Logo, news.Url));
+            // Attributes start after the duration, whatever it is, and a "-1" in a name is no duration.
+            Assert.Equal("tvg-id=\"sport.uk\" group-title=\"Sport\"", channels[1].RawAttributes);
         }
         finally
         {
@@ -91,7 +93,7 @@ public class ChannelTests
                 "#EXTM3U",
                 "#EXTINF:-1 tvg-id=\"news.uk\" tvg-logo=\"http://host/n.png\" group-title=\"News\",News One HD",
                 "http://host/live/u/p/1.ts",
-                "#EXTINF:-1 group-title=\"News\",Local News",
+                "#EXTINF:0 group-title=\"News\",Local News-1",
                 "http://host/live/u/p/3.ts",
                 "#EXTINF:-1 tvg-id=\"film\" group-title=\"Films\",Big Film",
                 "http://host/movie/u/p/4.mp4",
