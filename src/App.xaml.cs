@@ -11,9 +11,11 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        // Every exception reaching the dispatcher is marked handled, so the app keeps running.
+        // Every exception reaching the dispatcher is shown and marked handled, so the app keeps
+        // running.
         this.DispatcherUnhandledException += (s, ex) =>
         {
+            MessageBox.Show(ex.Exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             ex.Handled = true;
         };
     }

@@ -159,7 +159,7 @@ namespace CalvoRio
                 var ts = TimeSpan.FromMinutes(DefaultRecLength);
 
                 // Start with hours and minutes
-                string h = ts.Hours != 0 ? $"{ts.Hours} hour{(ts.Hours == 1 ? "" : "s")}" : "";
+                string h = ts.TotalHours >= 1 ? $"{(int)ts.TotalHours} hour{((int)ts.TotalHours == 1 ? "" : "s")}" : "";
                 string m = ts.Minutes != 0 ? $"{ts.Minutes} minute{(ts.Minutes == 1 ? "" : "s")}" : "";
 
                 if (!string.IsNullOrEmpty(h) && !string.IsNullOrEmpty(m))

@@ -93,7 +93,8 @@ namespace CalvoRio
 
         private void Yes_Click(object sender, RoutedEventArgs e)
         {
-            _machineName = ComboMachines.SelectedItem.ToString();
+            // With no running machine listed, this machine, which is running, records.
+            _machineName = ComboMachines.SelectedItem?.ToString() ?? GlobalState.LocalMachineName;
             DialogResult = true;
         }
 

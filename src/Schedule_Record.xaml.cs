@@ -49,7 +49,7 @@ namespace CalvoRio
         /// Blank or non-numeric padding text gives 0 seconds rather than an error.
         /// </summary>
         public int EndPaddingSecs => int.TryParse(TxtEndPadding.Text, out int s) ? s : 0;
-        public string SelectedExtension => ComboFormat.Text ?? ".ts";
+        public string SelectedExtension => ComboFormat.Text is { Length: > 0 } ext ? ext : ".ts";
         /// <summary>
         /// An undetermined checkbox state counts as hidden.
         /// </summary>
@@ -87,8 +87,9 @@ namespace CalvoRio
         }
         private void Confirm_Click(object sender, RoutedEventArgs e)
         {
-            // Taken from the combo text, so it is empty when no machine was selected.
-            _machineName = ComboMachines.Text;
+            // Taken from the combo text; with no running machine listed, this machine, which is
+            // running, records.
+            _machineName = ComboMachines.Text is { Length: > 0 } name ? name : GlobalState.LocalMachineName;
             this.DialogResult = true;
             this.Close();
         }
