@@ -1,5 +1,4 @@
 using System.Windows;
-using CalvoRio;
 
 namespace CalvoRio;
 /// <summary>

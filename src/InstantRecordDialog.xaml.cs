@@ -101,8 +101,8 @@ namespace CalvoRio
         private void Window_ContentRendered(object sender, EventArgs e)
         {
             // At UiScale 1.5 the 420x360 window becomes 630x540.
-            this.Width = this.Width * _settings.UiScale;
-            this.Height = this.Height * _settings.UiScale;
+            this.Width *= _settings.UiScale;
+            this.Height *= _settings.UiScale;
         }
 
         private void No_Click(object sender, RoutedEventArgs e)

@@ -43,7 +43,7 @@ namespace CalvoRio
             txtName.Text = existingName;
 
             txtName.IsReadOnly = true;
-            txtName.Background = System.Windows.Media.Brushes.LightGray;
+            txtName.Background = Brushes.LightGray;
 
             // Change info text/button for clarity
             BtnAction.Content = "Update Playlist";

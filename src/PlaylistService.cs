@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using CalvoRio;
 using CalvoRio.Models;
 using XmlTvSharp;
 
@@ -306,7 +305,7 @@ namespace CalvoRio
             var items = new List<M3uItem>();
             if (!File.Exists(filePath)) return items;
             // On .NET Core and later, Encoding.Default is UTF-8, not the system ANSI code page.
-            var lines = File.ReadAllLines(filePath, System.Text.Encoding.Default);
+            var lines = File.ReadAllLines(filePath, Encoding.Default);
             for (int i = 0; i < lines.Length; i++)
             {
                 if (lines[i].StartsWith("#EXTINF"))
@@ -645,8 +644,7 @@ namespace CalvoRio
             if (string.IsNullOrWhiteSpace(input)) return string.Empty;
 
             // This keeps only letters, numbers, underscores, hyphens, and spaces
-            string clean = Regex.Replace(input, @"[^a-zA-Z0-9_\- ]", "");
-            return clean;
+            return Regex.Replace(input, @"[^a-zA-Z0-9_\- ]", "");
         }
     }
 }

@@ -31,7 +31,7 @@ namespace CalvoRio
 
             // 1. Populate ComboBoxes
             ComboMachines.ItemsSource = GlobalState._currentSettings.AppRunning
-                .Where(kvp => kvp.Value == true)
+                .Where(kvp => kvp.Value)
                 .Select(kvp => kvp.Key)
                 .ToList();
             // Only machines whose AppRunning value is true are listed. Preselection targets the

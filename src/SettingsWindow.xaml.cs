@@ -309,7 +309,7 @@ namespace CalvoRio
             TxtFileNameFormat.Clear();
         }
 
-        private void ProductKey_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void ProductKey_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Ignores the constructor's own assignment, so only user edits set ProductKeyChanged.
             if (_isInitializing) return;
