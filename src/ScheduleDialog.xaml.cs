@@ -43,7 +43,7 @@ namespace CalvoRio
                 ComboMachines.SelectedIndex = 0;
         }
 
-        // Computed properties for Padding (still using text but improved)
+        // Padding in seconds, read from the text boxes
         public int StartPaddingSecs => int.TryParse(TxtStartPadding.Text, out int s) ? s : 0;
         /// <summary>
         /// Blank or non-numeric padding text gives 0 seconds rather than an error.

@@ -53,7 +53,6 @@ namespace CalvoRio
             _isInitializing = false;
         }
 
-        // These still need getters for the MainWindow logic
         public bool HideWindow => ChkHideWindow.IsChecked ?? true;
         public string PlaylistFolder { get; set; }
         public bool PlaylistFolderChanged { get; set; } = false;
@@ -90,7 +89,7 @@ namespace CalvoRio
             // Returns when called before the settings or the preview label exist.
             if (_settings == null || LblFilenamePreview == null) return;
 
-            // GenerateFullFilePath now uses the format string from the textbox and the ID cleaner
+            // Sample names go through the format string that the textbox edits
             string fullPath = _settings.GenerateFullFilePath("Discovery Channel", "Gold Rush", DateTime.Now, DateTime.Now.AddHours(1));
             // Only the file name is shown; the folder part of the path is dropped.
             LblFilenamePreview.Text = Path.GetFileName(fullPath);
